@@ -14,7 +14,7 @@ namespace SetVistaPermissions
 public class PermissionsApp
 {
     private const string c_AppCompatRegKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers";
-    private const string c_AskBeforeChangeCompatOptions =
+    internal const string c_AskBeforeChangeCompatOptions =
 @"Windows Vista or later OS allows users to set programs to always run as
 an administrator. Talrotro is not required to run as an administrator,
 and, in fact, various problems can be caused if this is set. It is
