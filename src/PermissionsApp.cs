@@ -302,6 +302,7 @@ Do you want this tool to remove administrative priviledges?
         // e.g. "HKEY_LOCAL_MACHINE" and "SOFTWARE\Talrotro L.P." give
         // "HKEY_LOCAL_MACHINE\SOFTWARE\Talrotro L.P.".
         string regKeyPath = Path.Combine(rootKey.Name, subKey);
+        RegistryKey regKey = null;
         
         try
         {
@@ -311,7 +312,7 @@ Do you want this tool to remove administrative priviledges?
             
             // A key that does not exist returns null and is skipped silently, so a missing key
             // still counts as success for the caller.
-            RegistryKey regKey = rootKey.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
+            regKey = rootKey.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
             if(regKey == null)
             {
                 m_log.Log("Did not OpenSubKey(" + subKey.ToString() + ").");
@@ -363,6 +364,11 @@ Do you want this tool to remove administrative priviledges?
                                             "Error in SetRegPermissions(), key = " + regKeyPath,
                                             ex);
         }        
+        finally
+        {
+            if(regKey != null)
+                regKey.Close();
+        }
     }
 
     public void RemoveWintrvRunAsAdministrator()
@@ -375,7 +381,7 @@ Do you want this tool to remove administrative priviledges?
 
             // Looks under the current user's hive only; a machine-wide flag is not touched. A
             // missing key means nothing to remove.
-            RegistryKey AppCompatKey = Registry.CurrentUser.OpenSubKey(c_AppCompatRegKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
+            using (RegistryKey AppCompatKey = Registry.CurrentUser.OpenSubKey(c_AppCompatRegKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             if (AppCompatKey != null)
             {
                 // A missing value reads as empty, so the following SetValue writes an empty string

@@ -15,6 +15,7 @@ namespace SetVistaPermissions.Tests
 public class PermissionsAppTests
 {
     internal const string AppCompatKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers";
+    internal const string HkcuAppCompatKey = @"HKEY_CURRENT_USER\" + AppCompatKey;
 
     internal static string WintrvExe { get { return Path.Combine(WindowsUtils.GetWintrvPath(), "wintrv.exe"); } }
 
@@ -78,18 +79,26 @@ public class PermissionsAppTests
     [Fact]
     public void RemoveWintrvRunAsAdministratorKeepsOtherFlags()
     {
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AppCompatKey))
+        Registry.SetValue(HkcuAppCompatKey, WintrvExe, "~ RUNASADMIN WINXPSP3");
+        try
         {
-            key.SetValue(WintrvExe, "~ RUNASADMIN WINXPSP3");
-            try
-            {
-                new PermissionsApp(new Logger(Path.GetTempFileName(), LogLevel.None)).RemoveWintrvRunAsAdministrator();
-                Assert.Equal("~  WINXPSP3", key.GetValue(WintrvExe));
-            }
-            finally
-            {
-                key.DeleteValue(WintrvExe);
-            }
+            new PermissionsApp(new Logger(Path.GetTempFileName(), LogLevel.None)).RemoveWintrvRunAsAdministrator();
+            Assert.Equal("~  WINXPSP3", Registry.GetValue(HkcuAppCompatKey, WintrvExe, null));
+            // Closing the key writes the change to Mono's registry file at once.
+            Assert.Contains(">~  WINXPSP3<", File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+                ".mono/registry/CurrentUser/software/microsoft/windows nt/currentversion/appcompatflags/layers/values.xml")));
+        }
+        finally
+        {
+            DeleteFlag();
+        }
+    }
+
+    internal static void DeleteFlag()
+    {
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(AppCompatKey, true))
+        {
+            key.DeleteValue(WintrvExe);
         }
     }
 }

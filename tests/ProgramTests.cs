@@ -18,19 +18,16 @@ public class ProgramTests
 
     private static string WithFlag(string[] args, out string flags)
     {
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(PermissionsAppTests.AppCompatKey))
+        Registry.SetValue(PermissionsAppTests.HkcuAppCompatKey, PermissionsAppTests.WintrvExe, "RUNASADMIN");
+        try
         {
-            key.SetValue(PermissionsAppTests.WintrvExe, "RUNASADMIN");
-            try
-            {
-                string result = RunMain(args);
-                flags = (string)key.GetValue(PermissionsAppTests.WintrvExe);
-                return result;
-            }
-            finally
-            {
-                key.DeleteValue(PermissionsAppTests.WintrvExe);
-            }
+            string result = RunMain(args);
+            flags = (string)Registry.GetValue(PermissionsAppTests.HkcuAppCompatKey, PermissionsAppTests.WintrvExe, null);
+            return result;
+        }
+        finally
+        {
+            PermissionsAppTests.DeleteFlag();
         }
     }
 
