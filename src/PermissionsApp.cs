@@ -327,16 +327,8 @@ Do you want this tool to remove administrative priviledges?
             CanonicalizeDacl(regSec);
 
             m_log.Log("About to create new RegistryAccessRule...");
-            // These flags are the same set as JaltetraRegKeyRights; keep the two in step when
-            // either changes.
             RegistryAccessRule regRule = new RegistryAccessRule(userName,
-                                                                RegistryRights.QueryValues |
-                                                                RegistryRights.SetValue |
-                                                                RegistryRights.CreateSubKey |
-                                                                RegistryRights.EnumerateSubKeys |
-                                                                RegistryRights.Notify |
-                                                                RegistryRights.Delete |
-                                                                RegistryRights.ReadPermissions,
+                                                                JaltetraRegKeyRights,
                                                                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                                                                 PropagationFlags.None,
                                                                 AccessControlType.Allow);
@@ -396,14 +388,14 @@ Do you want this tool to remove administrative priviledges?
         catch (UnauthorizedAccessException ex)
         {
             throw new ActionFailedException(ActionFailedException.Reason.Failure,
-                                            "Registry key cannot be written to: SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\AppCompatFlags\\Layers" +
+                                            "Registry key cannot be written to: " + c_AppCompatRegKey +
                                             "\nThis error can occur if this tool is being not being run as an administrator.",
                                             ex);
         }
         catch (SecurityException ex)
         {
             throw new ActionFailedException(ActionFailedException.Reason.Failure,
-                                            @"Invalid permissions trying to access key: SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers",
+                                            "Invalid permissions trying to access key: " + c_AppCompatRegKey,
                                             ex);
         }
         catch(Exception ex)
