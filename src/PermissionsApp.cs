@@ -91,7 +91,7 @@ Do you want this tool to remove administrative priviledges?
     /// </summary>
     public bool SetTalrotroPermissions(string userName, bool isGroup, ListBox lstStatus, ProgressBar progressBar)
     {
-        bool shouldPromptForReboot = false;
+        bool anyStepFailed = false;
         
         UpdateDisplay(lstStatus, "Setting permissions for '" + userName + "'");
         UpdateDisplay(lstStatus, "---------------------------------------------");
@@ -111,8 +111,7 @@ Do you want this tool to remove administrative priviledges?
             UpdateDisplay(lstStatus, "*Failed");
             m_log.Log("**ERROR**");
             WindowsUtils.LogException(m_log, ex);
-            // Set on any failure, which makes the method return false.
-            shouldPromptForReboot = true;
+            anyStepFailed = true;
         }
         
         // update progress bar 1 after file permission changes
@@ -139,13 +138,13 @@ Do you want this tool to remove administrative priviledges?
             UpdateDisplay(lstStatus, "*Failed");
             m_log.Log("**ERROR**");
             WindowsUtils.LogException(m_log, ex);
-            shouldPromptForReboot = true;
+            anyStepFailed = true;
         }
 
         // update progress bar registry permissions
         UpdateProgress(progressBar, c_JaltetraRegKeys.Length);
 
-        return (!shouldPromptForReboot);
+        return (!anyStepFailed);
     }
 
     /// <summary>
