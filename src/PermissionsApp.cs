@@ -237,7 +237,7 @@ Do you want this tool to remove administrative priviledges?
     
     private void SetFilePermissions(string userName)
     {
-        m_log.Log("Working on setting FILE permissions for userName(" + userName.ToString() + ")");
+        m_log.Log("Working on setting FILE permissions for userName(" + userName + ")");
         
         string WintrvPath = WindowsUtils.GetWintrvPath();
         // The permission target is the parent folder of the path returned by GetWintrvPath, not
@@ -252,7 +252,7 @@ Do you want this tool to remove administrative priviledges?
             fPerm.Demand();
             
             DirectoryInfo fentatraDir = new DirectoryInfo(FentatraPath);
-            m_log.Log("About to GetAccessControl for file path(" + FentatraPath.ToString() + ")");
+            m_log.Log("About to GetAccessControl for file path(" + FentatraPath + ")");
             DirectorySecurity fentatraSec = fentatraDir.GetAccessControl();
             m_log.Log("About to place ACL in canonical form...");
             // AddAccessRule on a non-canonical DACL throws, so the order is fixed before the rule
@@ -305,7 +305,7 @@ Do you want this tool to remove administrative priviledges?
         
         try
         {
-            m_log.Log("Working on setting registry permissions for key(" + subKey.ToString() + ")userName(" + userName.ToString() + ")");
+            m_log.Log("Working on setting registry permissions for key(" + subKey + ")userName(" + userName + ")");
             RegistryPermission regPerm = new RegistryPermission(RegistryPermissionAccess.Write, regKeyPath);
             regPerm.Demand();
             
@@ -314,7 +314,7 @@ Do you want this tool to remove administrative priviledges?
             regKey = rootKey.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
             if(regKey == null)
             {
-                m_log.Log("Did not OpenSubKey(" + subKey.ToString() + ").");
+                m_log.Log("Did not OpenSubKey(" + subKey + ").");
                 return;
             }
             
